@@ -1,0 +1,144 @@
+// Stand-in for RhinoCommon: the Rhino document (layers, objects, materials, dimension styles).
+// Not Rhino: a plain model that lets the plug-in's own code run outside Rhino.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using Rhino.DocObjects;
+using Rhino.DocObjects.Tables;
+using Rhino.Geometry;
+
+namespace Rhino
+{
+    public class RhinoDoc
+    {
+        /// <summary>Null until a host sets one.</summary>
+        public static RhinoDoc ActiveDoc { get; set; }
+        public double ModelAbsoluteTolerance { get; set; } = 0.001;
+        public LayerTable Layers { get; }
+        public ObjectTable Objects { get; }
+        public MaterialTable Materials { get; } = new MaterialTable();
+        public DimStyleTable DimStyles { get; } = new DimStyleTable();
+        public RhinoDoc() { Layers = new LayerTable(); Objects = new ObjectTable(this); }
+    }
+
+    public static class RhinoApp
+    {
+        /// <summary>Runs the call at once: the stand-in has no UI thread of its own.</summary>
+        public static void InvokeOnUiThread(Delegate method, params object[] args) => method.DynamicInvoke(args);
+    }
+}
+
+namespace Rhino.DocObjects
+{
+    public enum ObjectColorSource { ColorFromLayer = 0, ColorFromObject = 1, ColorFromMaterial = 2, ColorFromParent = 3 }
+
+    public class ObjectAttributes
+    {
+        public string Name { get; set; }
+        public int LayerIndex { get; set; }
+        public int MaterialIndex { get; set; } = -1;
+        public ObjectColorSource ColorSource { get; set; }
+        public Color ObjectColor { get; set; } = Color.Black;
+        public Color DrawColor(RhinoDoc document)
+        {
+            switch (ColorSource)
+            {
+                case ObjectColorSource.ColorFromObject: return ObjectColor;
+                case ObjectColorSource.ColorFromMaterial:
+                    if (MaterialIndex >= 0 && MaterialIndex < document.Materials.Count) return document.Materials[MaterialIndex].DiffuseColor;
+                    break;
+            }
+            return document.Layers[LayerIndex].Color;
+        }
+    }
+
+    public class RhinoObject
+    {
+        internal RhinoObject(GeometryBase geometry, ObjectAttributes attributes) { Geometry = geometry; Attributes = attributes; Id = Guid.NewGuid(); }
+        public Guid Id { get; }
+        public GeometryBase Geometry { get; }
+        public ObjectAttributes Attributes { get; }
+        public string Name => Attributes.Name;
+    }
+
+    public class Layer
+    {
+        public string Name { get; set; }
+        public Color Color { get; set; } = Color.Black;
+        public int Index { get; internal set; }
+    }
+
+    public class Material
+    {
+        public string Name { get; set; }
+        public Color DiffuseColor { get; set; } = Color.White;
+    }
+
+    public class DimensionStyle { }
+
+    [Flags]
+    public enum TextJustification { None = 0, Left = 1, Center = 2, Right = 4, Bottom = 65536, Middle = 131072, Top = 262144 }
+}
+
+namespace Rhino.DocObjects.Tables
+{
+    public class LayerTable : IEnumerable<Layer>
+    {
+        readonly List<Layer> layers = new List<Layer>();
+        public int Count => layers.Count;
+        public Layer this[int index] => layers[index];
+        public int Add(string layerName, Color layerColor)
+        {
+            layers.Add(new Layer { Name = layerName, Color = layerColor, Index = layers.Count });
+            return layers.Count - 1;
+        }
+        public IEnumerator<Layer> GetEnumerator() => layers.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class ObjectTable : IEnumerable<RhinoObject>
+    {
+        readonly RhinoDoc doc;
+        readonly List<RhinoObject> objects = new List<RhinoObject>();
+        internal ObjectTable(RhinoDoc doc) { this.doc = doc; }
+        public Guid Add(GeometryBase geometry, ObjectAttributes attributes)
+        {
+            var o = new RhinoObject(geometry, attributes ?? new ObjectAttributes());
+            objects.Add(o);
+            return o.Id;
+        }
+        public RhinoObject[] FindByLayer(Layer layer) => objects.Where(o => o.Attributes.LayerIndex == layer.Index).ToArray();
+        public IEnumerator<RhinoObject> GetEnumerator() => objects.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class MaterialTable
+    {
+        readonly List<Material> materials = new List<Material>();
+        public int Count => materials.Count;
+        public Material this[int index] => materials[index];
+        public int Add(Material material) { materials.Add(material); return materials.Count - 1; }
+    }
+
+    public class DimStyleTable
+    {
+        public DimensionStyle Current { get; } = new DimensionStyle();
+    }
+}
+
+namespace Rhino.Geometry
+{
+    public class Unroller
+    {
+        readonly Brep brep;
+        readonly List<Curve> following = new List<Curve>();
+        public Unroller(Brep brep) { this.brep = brep; }
+        public int AddFollowingGeometry(Curve curve) { following.Add(curve); return following.Count - 1; }
+        public Brep[] PerformUnroll(out Curve[] unrolledCurves, out Point3d[] unrolledPoints, out TextDot[] unrolledDots)
+        {
+            throw new NotImplementedException("Unroller: see the unroll issue");
+        }
+    }
+}
