@@ -32,6 +32,7 @@ namespace QuateTia
         private static bool _isLicensed = false;
         private static bool _isInitialized = false; // 标记是否已经初始化
         private static Task _initializationTask = null; // 缓存初始化任务
+        private static readonly object InitLock = new object();
 
         // 获取缓存文件的绝对路径
         private static string GetCacheFilePath()
@@ -46,25 +47,33 @@ namespace QuateTia
         public static async Task InitializeAsync()
         {
             // A caller arriving while initialisation runs waits on the same task instead of
-            // starting a second server check.
-            if (_isInitialized || _initializationTask != null)
+            // starting a second server check. The check and the store are one step under the
+            // lock, so two callers arriving together cannot both start a check.
+            Task pending = null;
+            lock (InitLock)
+            {
+                if (!_isInitialized && _initializationTask == null)
+                {
+                    // Stored before awaiting so that concurrent callers see the in-flight task.
+                    _initializationTask = pending = InitializeInternalAsync();
+                }
+            }
+            if (pending == null)
             {
                 // 如果已经初始化或正在初始化，等待完成
-                if (_initializationTask != null)
+                var running = _initializationTask;
+                if (running != null)
                 {
-                    await _initializationTask;
+                    await running;
                 }
                 return;
             }
-
-            // Stored before awaiting so that concurrent callers see the in-flight task.
-            _initializationTask = InitializeInternalAsync();
 
             try
             {
                 // Failures are logged here and not rethrown. Callers continue with the licence
                 // flag left false.
-                await _initializationTask;
+                await pending;
             }
             catch (Exception ex)
             {

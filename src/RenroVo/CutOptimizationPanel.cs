@@ -103,7 +103,8 @@ namespace RenroVo
             if (_data.RangeMode)
             {
                 Line("方案对比（点击一行查看其切割组合）", _bold, Brushes.Black);
-                Line("长度 (mm)        利用率        根数        余料 (mm)", _font, Brushes.DimGray);
+                if (!measureOnly) DrawColumns(g, new[] { "长度 (mm)", "利用率", "根数", "余料 (mm)", "" }, _font, Brushes.DimGray, y);
+                y += RowH;
                 for (int i = 0; i < _data.Comparison.Count; i++)
                 {
                     var c = _data.Comparison[i];
@@ -113,8 +114,8 @@ namespace RenroVo
                     {
                         if (i == _picked) g.FillRectangle(Brushes.LightSteelBlue, rect);
                         g.DrawRectangle(Pens.Gainsboro, rect.X, rect.Y, rect.Width, rect.Height);
-                        string text = $"{c.Length,-12:0.###}    {c.Utilization,6:F1}%    {c.Bars,6}根    {c.TotalWasteMm,10:0.###}" + (c.Best ? "    ★ 最优" : "");
-                        g.DrawString(text, c.Best ? _bold : _font, Brushes.Black, rect.X + 4, rect.Y + 4);
+                        DrawColumns(g, new[] { $"{c.Length:0.###}", $"{c.Utilization:F1}%", $"{c.Bars}根", $"{c.TotalWasteMm:0.###}", c.Best ? "★ 最优" : "" },
+                            c.Best ? _bold : _font, Brushes.Black, rect.Y + 4);
                     }
                     y += RowH;
                 }
@@ -135,6 +136,11 @@ namespace RenroVo
             foreach (string s in (ShownSummary ?? "").Split('\n'))
                 Line(s, _font, Brushes.DimGray);
             return (int)y + Pad;
+        }
+
+        private static void DrawColumns(Graphics g, string[] cells, Font font, Brush brush, float y)
+        {
+            for (int i = 0; i < cells.Length; i++) g.DrawString(cells[i], font, brush, Pad + 4 + 130 * i, y);
         }
 
         /// <summary>A bar whose pieces and remainder are proportional to the stock length.</summary>

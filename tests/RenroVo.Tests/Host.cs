@@ -17,6 +17,19 @@ namespace RenroVo.Tests
 {
     internal static class Host
     {
+        /// <summary>
+        /// Mono posts every WinForms continuation to the thread of the first synchronisation context
+        /// made in the process, so that is a thread that lives and pumps for the whole run.
+        /// </summary>
+        static Host()
+        {
+            var ready = new ManualResetEventSlim();
+            var t = new Thread(() => { SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); ready.Set(); Application.Run(); }) { IsBackground = true };
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            ready.Wait();
+        }
+
         /// <summary>Puts each value on the input of that index (null leaves it empty; a list is a list), then solves.</summary>
         public static T Solve<T>(T c, params object[] inputs) where T : GH_Component
         {
