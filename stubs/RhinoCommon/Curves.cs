@@ -243,3 +243,11 @@ namespace Rhino.Geometry
         public bool FrameAt(double u, double v, out Plane frame) { frame = Frame; frame.Origin = PointAt(u, v); return true; }
     }
 }
+
+namespace Rhino.Geometry
+{
+    public class PlaneSurface : Surface
+    {
+        public PlaneSurface(Plane plane, Interval xExtents, Interval yExtents) : base(plane, xExtents, yExtents) { }
+    }
+}
