@@ -67,6 +67,9 @@ internal static class Program
             comp.AppendMenuItems(dropDown);
             dropDown.Items.OfType<ToolStripMenuItem>().First(m => m.Text == menu).PerformClick();
         }
+        // A job that runs in the background (sheet nesting) solves again when it is done.
+        while ((comp.Message ?? "").StartsWith("排样中") || (comp.Message ?? "").StartsWith("整理结果"))
+            System.Threading.Thread.Sleep(50);
         Print(comp);
         Environment.Exit(0);
         return 0;

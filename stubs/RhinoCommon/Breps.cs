@@ -108,7 +108,7 @@ namespace Rhino.Geometry
         internal override IEnumerable<Point3d> Points => Faces.SelectMany(f => f.Outer);
         public override bool IsValid => Faces.Count > 0 && Faces.All(f => f.IsValid);
 
-        static string Key(Point3d p) => $"{Math.Round(p.X / Tol)},{Math.Round(p.Y / Tol)},{Math.Round(p.Z / Tol)}";
+        internal static string Key(Point3d p) => $"{Math.Round(p.X / Tol)},{Math.Round(p.Y / Tol)},{Math.Round(p.Z / Tol)}";
         internal IEnumerable<(Point3d a, Point3d b)> Segments =>
             Faces.SelectMany(f => f.Loops).SelectMany(l => l.Select((p, i) => (p, l[(i + 1) % l.Count])));
         public BrepEdgeList Edges => new BrepEdgeList(Segments
@@ -374,14 +374,52 @@ namespace Rhino.Geometry
 
     public class VolumeMassProperties
     {
+        static string Key(Point3d p) => Brep.Key(p);
         public double Volume { get; private set; }
-        /// <summary>Divergence theorem over the faces of a closed brep (each face's signed area times its height).</summary>
+        /// <summary>
+        /// Divergence theorem over the faces of a closed brep: the faces are first turned to agree
+        /// across their shared edges, then each adds its area times its height over the origin.
+        /// </summary>
         public static VolumeMassProperties Compute(Brep brep)
         {
             if (brep == null || !brep.IsSolid) return null;
+            var faces = brep.Faces.Items;
+            var normal = faces.Select(f => Curve.Unit(new PolylineCurve(f.Outer).AreaVector())).ToList();
+            // Each loop's edges as the face runs them: a hole runs against its outer loop.
+            var uses = new Dictionary<string, List<(int face, bool forward)>>();
+            for (int i = 0; i < faces.Count; i++)
+                foreach (var loop in faces[i].Loops)
+                {
+                    bool along = loop == faces[i].Outer || new PolylineCurve(loop).AreaVector() * normal[i] < 0;
+                    for (int k = 0; k < loop.Count; k++)
+                    {
+                        Point3d a = loop[k], b = loop[(k + 1) % loop.Count];
+                        string ka = Key(a), kb = Key(b);
+                        string key = string.CompareOrdinal(ka, kb) < 0 ? ka + "|" + kb : kb + "|" + ka;
+                        if (!uses.TryGetValue(key, out var list)) uses[key] = list = new List<(int, bool)>();
+                        list.Add((i, (string.CompareOrdinal(ka, kb) < 0) == along));
+                    }
+                }
+            var sign = new int[faces.Count];
+            var queue = new Queue<int>();
+            sign[0] = 1; queue.Enqueue(0);
+            while (queue.Count > 0)
+            {
+                int f = queue.Dequeue();
+                foreach (var list in uses.Values.Where(l => l.Any(u => u.face == f)))
+                {
+                    var mine = list.First(u => u.face == f);
+                    foreach (var other in list.Where(u => u.face != f && sign[u.face] == 0))
+                    {
+                        // Neighbours run a shared edge in opposite directions.
+                        sign[other.face] = mine.forward == other.forward ? -sign[f] : sign[f];
+                        queue.Enqueue(other.face);
+                    }
+                }
+            }
             double v = 0;
-            foreach (var f in brep.Faces)
-                v += f.Area * (Curve.Unit(new PolylineCurve(f.Outer).AreaVector()) * f.Outer[0].AsVector) / 3.0;
+            for (int i = 0; i < faces.Count; i++)
+                v += sign[i] * faces[i].Area * (normal[i] * faces[i].Outer[0].AsVector) / 3.0;
             return new VolumeMassProperties { Volume = Math.Abs(v) };
         }
     }

@@ -74,10 +74,9 @@ namespace RenroVo.Tests
             Assert.Empty(Host.Out(c, 0));
             Assert.Equal(new[] { "等待计算：点击组件上的「计 算」按钮开始求解。" }, Host.Messages(c, GH_RuntimeMessageLevel.Remark));
 
-            c.Attributes.PerformLayout();
+            Host.ClickButton(c);
             var b = c.Attributes.Bounds;
             var canvas = new GH_Canvas();
-            c.Attributes.RespondToMouseUp(canvas, new GH_CanvasMouseEvent(MouseButtons.Left, new PointF(b.X + b.Width / 2, b.Bottom - 8)));
             Assert.Equal(2, Host.Out(c, 0).Single());
 
             c.Attributes.RespondToMouseDoubleClick(canvas, new GH_CanvasMouseEvent(MouseButtons.Left, new PointF(b.X + 5, b.Y + 5)));

@@ -120,9 +120,7 @@ namespace RenroVo.Tests
             Assert.Empty(Host.Out(c, 0));
             Assert.Single(Host.Messages(c, GH_RuntimeMessageLevel.Remark));
 
-            c.Attributes.PerformLayout();
-            var b = c.Attributes.Bounds;
-            c.Attributes.RespondToMouseUp(new GH_Canvas(), new GH_CanvasMouseEvent(MouseButtons.Left, new PointF(b.X + b.Width / 2, b.Bottom - 8)));
+            Host.ClickButton(c);
             Assert.Equal(new object[] { "墙", "板", "线" }, Host.Out(c, 0));
             Assert.Equal(new object[] { 1.0, 0.0, 7.0 }, Host.Out(c, 2));
             var tree = c.Params.Output[3].VolatileData;

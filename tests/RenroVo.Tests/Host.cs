@@ -45,6 +45,15 @@ namespace RenroVo.Tests
             return c;
         }
 
+        /// <summary>Lays the component out and presses its canvas button (the strip at its bottom).</summary>
+        public static void ClickButton(GH_Component c)
+        {
+            c.Attributes.PerformLayout();
+            var b = c.Attributes.Bounds;
+            c.Attributes.RespondToMouseUp(new Grasshopper.GUI.Canvas.GH_Canvas(),
+                new Grasshopper.GUI.GH_CanvasMouseEvent(MouseButtons.Left, new System.Drawing.PointF(b.X + b.Width / 2, b.Bottom - 8)));
+        }
+
         public static List<object> Out(GH_Component c, int i) => c.Params.Output[i].VolatileData.AllData().ToList();
         public static List<string> Messages(GH_Component c, GH_RuntimeMessageLevel level) => c.RuntimeMessages(level).Select(m => m.Text).ToList();
 
