@@ -18,7 +18,8 @@ namespace Rhino.Geometry
         internal BrepFace(IEnumerable<Point3d> outer, IEnumerable<List<Point3d>> holes)
         {
             Outer = Open(outer); Holes = (holes ?? new List<Point3d>[0]).Select(Open).ToList();
-            Frame = new Plane(Outer[0], Outer[1] - Outer[0], new PolylineCurve(Outer).AreaVector());
+            Vector3d x = Outer[1] - Outer[0];
+            Frame = new Plane(Outer[0], x, Vector3d.CrossProduct(new PolylineCurve(Outer).AreaVector(), x));
             var l = Outer.Select(Frame.Local).ToList();
             U = new Interval(l.Min(p => p.X), l.Max(p => p.X)); V = new Interval(l.Min(p => p.Y), l.Max(p => p.Y));
             Frame = new Plane(Frame.PointAt(0, 0), Frame.XAxis, Frame.YAxis);
@@ -33,8 +34,26 @@ namespace Rhino.Geometry
         internal override List<Point3d> Outline => Outer;
         public override bool IsValid => Outer.Count >= 3 && Area > 0;
         internal double Area => new PolylineCurve(Outer).AreaVector().Length - Holes.Sum(h => new PolylineCurve(h).AreaVector().Length);
-        internal bool Contains(Point3d local, double tol) =>
-            Math.Abs(local.Z) <= Math.Max(tol, 1e-6) && Inside(Outer, local) && !Holes.Any(h => Inside(h, local));
+        /// <summary>Inside the outer loop and outside every hole; a point on a loop counts as on the face.</summary>
+        internal bool Contains(Point3d local, double tol)
+        {
+            double t = Math.Max(tol, 1e-6);
+            if (Math.Abs(local.Z) > t) return false;
+            if (Loops.Any(l => OnLoop(l, local, t))) return true;
+            return Inside(Outer, local) && !Holes.Any(h => Inside(h, local));
+        }
+        bool OnLoop(List<Point3d> loop, Point3d local, double tol)
+        {
+            var l = loop.Select(Frame.Local).ToList();
+            for (int i = 0; i < l.Count; i++)
+            {
+                Point3d a = l[i], b = l[(i + 1) % l.Count];
+                Vector3d ab = new Vector3d(b.X - a.X, b.Y - a.Y, 0), ap = new Vector3d(local.X - a.X, local.Y - a.Y, 0);
+                double f = ab.SquareLength == 0 ? 0 : Math.Max(0, Math.Min(1, ap * ab / ab.SquareLength));
+                if ((ap - ab * f).Length <= tol) return true;
+            }
+            return false;
+        }
         bool Inside(List<Point3d> loop, Point3d local)
         {
             var l = loop.Select(Frame.Local).ToList(); bool c = false;

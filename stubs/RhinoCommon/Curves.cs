@@ -156,8 +156,12 @@ namespace Rhino.Geometry
                 Vector3d vs = s - center, ve = e - center, n = Vector3d.CrossProduct(vs, ve);
                 double sweep = Vector3d.VectorAngle(vs, ve);
                 for (int k = 0; k <= 8; k++)
-                    pts.Add(Rhino.Geometry.Transform.Rotation(sweep * k / 8, n, center).Apply(s));
+                {
+                    var q = Rhino.Geometry.Transform.Rotation(sweep * k / 8, n, center).Apply(s);
+                    if (pts.Count == 0 || pts[pts.Count - 1].DistanceTo(q) > 1e-9) pts.Add(q);
+                }
             }
+            if (pts[pts.Count - 1].DistanceTo(pts[0]) <= 1e-9) pts.RemoveAt(pts.Count - 1);
             pts.Add(pts[0]);
             return new PolylineCurve(pts);
         }

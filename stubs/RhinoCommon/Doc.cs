@@ -130,15 +130,81 @@ namespace Rhino.DocObjects.Tables
 
 namespace Rhino.Geometry
 {
+    /// <summary>
+    /// Unfolds a brep of planar faces into world XY: the first face is laid on XY, and each
+    /// neighbour across an interior edge is turned about that edge into its parent's plane, on the
+    /// far side of it. A following curve moves with the face it lies on.
+    /// </summary>
     public class Unroller
     {
         readonly Brep brep;
         readonly List<Curve> following = new List<Curve>();
         public Unroller(Brep brep) { this.brep = brep; }
         public int AddFollowingGeometry(Curve curve) { following.Add(curve); return following.Count - 1; }
+
         public Brep[] PerformUnroll(out Curve[] unrolledCurves, out Point3d[] unrolledPoints, out TextDot[] unrolledDots)
         {
-            throw new NotImplementedException("Unroller: see the unroll issue");
+            unrolledPoints = new Point3d[0]; unrolledDots = new TextDot[0]; unrolledCurves = new Curve[0];
+            if (brep == null || brep.Faces.Count == 0) return null;
+            var faces = brep.Faces.Items;
+            var xf = new Transform?[faces.Count];
+            xf[0] = Transform.PlaneToPlane(faces[0].Frame, Plane.WorldXY);
+            var queue = new Queue<int>(); queue.Enqueue(0);
+            while (queue.Count > 0)
+            {
+                int p = queue.Dequeue();
+                for (int c = 0; c < faces.Count; c++)
+                {
+                    if (xf[c] != null || !SharedEdge(faces[p], faces[c], out Point3d a, out Point3d b)) continue;
+                    xf[c] = xf[p].Value * Hinge(faces[p], faces[c], a, b);
+                    queue.Enqueue(c);
+                }
+            }
+            var placed = Enumerable.Range(0, faces.Count).Where(i => xf[i] != null).ToList();
+            var flat = new Brep(placed.Select(i => faces[i].Copy(xf[i])));
+            unrolledCurves = following.Select(curve =>
+            {
+                int f = placed.FirstOrDefault(i => curve.Pts.All(q => faces[i].Contains(faces[i].Frame.Local(q), 1e-6)));
+                if (!curve.Pts.All(q => faces[f].Contains(faces[f].Frame.Local(q), 1e-6))) return null;
+                var copy = curve.DuplicateCurve(); copy.Transform(xf[f].Value); return copy;
+            }).Where(c => c != null).ToArray();
+            return new[] { flat };
+        }
+
+        static bool SharedEdge(BrepFace f, BrepFace g, out Point3d a, out Point3d b)
+        {
+            a = b = Point3d.Unset;
+            if (ReferenceEquals(f, g)) return false;
+            foreach (var loop in f.Loops)
+                for (int i = 0; i < loop.Count; i++)
+                {
+                    Point3d p = loop[i], q = loop[(i + 1) % loop.Count];
+                    foreach (var other in g.Loops)
+                        for (int j = 0; j < other.Count; j++)
+                        {
+                            Point3d r = other[j], s = other[(j + 1) % other.Count];
+                            if ((p.DistanceTo(r) < 1e-6 && q.DistanceTo(s) < 1e-6) || (p.DistanceTo(s) < 1e-6 && q.DistanceTo(r) < 1e-6)) { a = p; b = q; return true; }
+                        }
+                }
+            return false;
+        }
+
+        /// <summary>The turn about edge ab that lays the child face into the parent's plane, away from the parent.</summary>
+        static Transform Hinge(BrepFace parent, BrepFace child, Point3d a, Point3d b)
+        {
+            Vector3d e = b - a, np = parent.Frame.ZAxis, nc = child.Frame.ZAxis;
+            e.Unitize();
+            var side = Vector3d.CrossProduct(np, e);
+            Point3d pc = parent.GetBoundingBox(true).Center, cc = new BoundingBox(child.Outer).Center;
+            Transform best = Transform.Identity; double bestSide = double.MaxValue;
+            foreach (var target in new[] { np, -np })
+            {
+                double angle = Math.Atan2(Vector3d.CrossProduct(nc, target) * e, nc * target);
+                var r = Transform.Rotation(angle, e, a);
+                double s = ((r.Apply(cc) - a) * side) * ((pc - a) * side);
+                if (s < bestSide) { bestSide = s; best = r; }
+            }
+            return best;
         }
     }
 }
