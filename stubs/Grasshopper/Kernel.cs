@@ -134,7 +134,6 @@ namespace Grasshopper.Kernel
     {
         RectangleF Bounds { get; set; }
         PointF Pivot { get; set; }
-        void ExpireLayout();
         void PerformLayout();
         GH_ObjectResponse RespondToMouseUp(GH_Canvas sender, GH_CanvasMouseEvent e);
         GH_ObjectResponse RespondToMouseMove(GH_Canvas sender, GH_CanvasMouseEvent e);
@@ -160,7 +159,6 @@ namespace Grasshopper.Kernel
         public string SubCategory { get; }
         public abstract Guid ComponentGuid { get; }
         protected virtual Bitmap Icon => null;
-        public Bitmap Icon_24x24 => Icon;
         public IGH_Attributes Attributes { get { if (m_attributes == null) CreateAttributes(); return m_attributes; } }
         public virtual void CreateAttributes() { }
         public virtual void ExpireSolution(bool recompute) { }
@@ -341,7 +339,6 @@ namespace Grasshopper.Kernel.Attributes
         public IGH_Component Owner { get; }
         public RectangleF Bounds { get; set; }
         public PointF Pivot { get; set; }
-        public void ExpireLayout() { }
         public void PerformLayout() => Layout();
         /// <summary>A box at the pivot, 20 units a parameter high.</summary>
         protected virtual void Layout()
