@@ -13,7 +13,6 @@ namespace RenroVo
     public class CutOptimizationPanel : Form
     {
         private const int Pad = 16, RowH = 24, BarH = 26, Width0 = 780;
-        private readonly CutOptimization _owner;
         private CutPanelData _data;
         private int _picked = -1;
         private readonly List<RectangleF> _rowRects = new List<RectangleF>();
@@ -22,7 +21,6 @@ namespace RenroVo
 
         public CutOptimizationPanel(CutOptimization owner)
         {
-            _owner = owner;
             Text = "线材套裁 - 结果面板";
             BackColor = Color.White;
             DoubleBuffered = true;

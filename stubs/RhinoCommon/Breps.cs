@@ -14,7 +14,6 @@ namespace Rhino.Geometry
     {
         internal List<Point3d> Outer;
         internal List<List<Point3d>> Holes;
-        internal Brep Owner;
         internal BrepFace(IEnumerable<Point3d> outer, IEnumerable<List<Point3d>> holes)
         {
             Outer = Open(outer); Holes = (holes ?? new List<Point3d>[0]).Select(Open).ToList();
@@ -121,7 +120,6 @@ namespace Rhino.Geometry
         internal Brep(IEnumerable<BrepFace> faces)
         {
             Faces = new BrepFaceList(faces.ToList());
-            foreach (var f in Faces) f.Owner = this;
         }
         public BrepFaceList Faces { get; private set; }
         internal override IEnumerable<Point3d> Points => Faces.SelectMany(f => f.Outer);
@@ -137,10 +135,10 @@ namespace Rhino.Geometry
             .GroupBy(Key).Select(g => new BrepVertex(g.First())).ToList());
         public bool IsSolid => Faces.Count > 0 && Edges.All(e => e.Valence == EdgeAdjacency.Interior);
 
-        public override bool Transform(Transform xform) { Faces = new Brep(Faces.Select(f => f.Copy(xform))).Faces; foreach (var f in Faces) f.Owner = this; return true; }
+        public override bool Transform(Transform xform) { Faces = new BrepFaceList(Faces.Select(f => f.Copy(xform)).ToList()); return true; }
         public override GeometryBase Duplicate() => DuplicateBrep();
         public Brep DuplicateBrep() => new Brep(Faces.Select(f => f.Copy()));
-        public void Append(Brep other) { Faces = new Brep(Faces.Concat(other.Faces).Select(f => f.Copy())).Faces; foreach (var f in Faces) f.Owner = this; }
+        public void Append(Brep other) { Faces = new BrepFaceList(Faces.Concat(other.Faces).Select(f => f.Copy()).ToList()); }
         public double GetArea() => Faces.Sum(f => f.Area);
         public void Compact() { }
 
@@ -393,7 +391,6 @@ namespace Rhino.Geometry
 
     public class VolumeMassProperties
     {
-        static string Key(Point3d p) => Brep.Key(p);
         public double Volume { get; private set; }
         /// <summary>
         /// Divergence theorem over the faces of a closed brep: the faces are first turned to agree
@@ -413,7 +410,7 @@ namespace Rhino.Geometry
                     for (int k = 0; k < loop.Count; k++)
                     {
                         Point3d a = loop[k], b = loop[(k + 1) % loop.Count];
-                        string ka = Key(a), kb = Key(b);
+                        string ka = Brep.Key(a), kb = Brep.Key(b);
                         string key = string.CompareOrdinal(ka, kb) < 0 ? ka + "|" + kb : kb + "|" + ka;
                         if (!uses.TryGetValue(key, out var list)) uses[key] = list = new List<(int, bool)>();
                         list.Add((i, (string.CompareOrdinal(ka, kb) < 0) == along));

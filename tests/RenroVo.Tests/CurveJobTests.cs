@@ -188,8 +188,9 @@ namespace RenroVo.Tests
             var boxes = r.Placements.Select(pl =>
             {
                 var pts = square.Select(p => { p.Transform(pl.Xform); return p; }).ToList();
-                Assert.Equal(250000, Math.Abs(new PolylineCurve(pts.Concat(new[] { pts[0] })).GetBoundingBox(true).Diagonal.X * new PolylineCurve(pts).GetBoundingBox(true).Diagonal.Y), 3);
-                return (pl.SheetIndex, box: new BoundingBox(pts));
+                var box = new BoundingBox(pts);
+                Assert.Equal(250000, box.Diagonal.X * box.Diagonal.Y, 3);
+                return (pl.SheetIndex, box);
             }).ToList();
             Assert.All(boxes, b => Assert.True(b.box.Min.X >= b.SheetIndex * 1320 - 1e-6 && b.box.Max.X <= b.SheetIndex * 1320 + 1220 + 1e-6 && b.box.Min.Y >= -1e-6 && b.box.Max.Y <= 2440 + 1e-6));
             foreach (var a in boxes)
