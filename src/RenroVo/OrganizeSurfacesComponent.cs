@@ -99,7 +99,7 @@ namespace RenroVo
             
             // 第二步：水平对齐
             // 计算所有曲面的最大中心X坐标
-            double maxCenterX = 0;
+            double maxCenterX = double.MinValue;
             foreach (var surface in organizedSurfaces)
             {
                 var bbox = surface.GetBoundingBox(true);

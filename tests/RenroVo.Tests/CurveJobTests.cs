@@ -38,6 +38,10 @@ namespace RenroVo.Tests
             Assert.Equal(new[] { 0.0, 15, 40 }, boxes.Select(b => Math.Round(b.Min.Y, 9)));
             Assert.All(boxes, b => Assert.Equal(120.0, b.Center.X, 9));
             Assert.Equal(7.0, input[0].GetBoundingBox(true).Min.Y);
+            var left = Host.Out(Host.Solve(c, new List<Brep> { Face(-35, 0, 10, 10), Face(-105, 0, 20, 5) }, 1.0), 0)
+                .Cast<Brep>().Select(b => b.GetBoundingBox(true)).ToList();
+            Assert.Equal(new[] { 0.0, 11 }, left.Select(b => Math.Round(b.Min.Y, 9)));
+            Assert.All(left, b => Assert.Equal(-30.0, b.Center.X, 9));
             var one = Face(0, 0, 1, 1);
             Assert.Same(one, Host.Out(Host.Solve(c, new[] { one }, 5.0), 0).Single());
         }
