@@ -51,7 +51,7 @@ namespace RenroVo.Tests
         [Fact]
         public void PanelPerforationTrimsAThinPanel()
         {
-            var panel = Brep.CreatePlanarBreps(new[] { Rect(0, 0, 100, 100) }, 0.001)[0];
+            var panel = Face(0, 0, 100, 100);
             var points = new List<Point3d> { new Point3d(30, 30, 0), new Point3d(70, 70, 0), new Point3d(500, 500, 0), new Point3d(2, 50, 0) };
             var c = Host.Solve(new PanelPerforationComponent(), panel, 0, points, 10.0);
             var cut = (Brep)Host.Out(c, 0).Single();

@@ -9,6 +9,7 @@ using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Xunit;
+using static RenroVo.Tests.CurveJobTests;
 
 namespace RenroVo.Tests
 {
@@ -26,9 +27,6 @@ namespace RenroVo.Tests
             slab = doc.Layers.Add("板", Color.Blue);
             lines = doc.Layers.Add("线", Color.Green);
         }
-
-        static Brep Rect(double x, double y, double w, double h) =>
-            Brep.CreatePlanarBreps(new[] { (Curve)new Rectangle3d(Plane.WorldXY, new Interval(x, x + w), new Interval(y, y + h)).ToNurbsCurve() }, 0.001)[0];
 
         static Mesh Triangle(double a, double b)
         {
@@ -48,16 +46,16 @@ namespace RenroVo.Tests
         public void ObjectAttributesComeFromTheNearestObjectWithinTolerance()
         {
             int steel = doc.Materials.Add(new Material { Name = "钢", DiffuseColor = Color.Silver });
-            Add(Rect(0, 0, 10, 10), wall, "远", steel, ObjectColorSource.ColorFromMaterial);
-            Add(Rect(2, 0, 10, 10), slab, "近", -1, ObjectColorSource.ColorFromLayer);
-            Add(Rect(3, 0, 10, 10), wall, "物", -1, ObjectColorSource.ColorFromObject);
-            var c = Host.Solve(new GetObjectAttributesComponent(), Rect(1.6, 0, 10, 10), 10.0);
+            Add(Face(0, 0, 10, 10), wall, "远", steel, ObjectColorSource.ColorFromMaterial);
+            Add(Face(2, 0, 10, 10), slab, "近", -1, ObjectColorSource.ColorFromLayer);
+            Add(Face(3, 0, 10, 10), wall, "物", -1, ObjectColorSource.ColorFromObject);
+            var c = Host.Solve(new GetObjectAttributesComponent(), Face(1.6, 0, 10, 10), 10.0);
             Assert.Equal(new object[] { "近", "板", Color.Blue, "无材质" }, Enumerable.Range(0, 4).Select(i => Host.Out(c, i).Single()));
-            Host.Solve(c, Rect(0.2, 0, 10, 10), 10.0);
+            Host.Solve(c, Face(0.2, 0, 10, 10), 10.0);
             Assert.Equal(new object[] { "远", "墙", Color.Silver, "钢" }, Enumerable.Range(0, 4).Select(i => Host.Out(c, i).Single()));
-            Host.Solve(c, Rect(3.4, 0, 10, 10), 10.0);
+            Host.Solve(c, Face(3.4, 0, 10, 10), 10.0);
             Assert.Equal(Color.Gold, Host.Out(c, 2).Single());
-            Host.Solve(c, Rect(50, 0, 10, 10), 10.0);
+            Host.Solve(c, Face(50, 0, 10, 10), 10.0);
             Assert.Equal(new[] { "未找到对应的 Rhino 对象!" }, Host.Messages(c, GH_RuntimeMessageLevel.Warning));
             Assert.Empty(Host.Out(c, 0));
         }
@@ -65,11 +63,11 @@ namespace RenroVo.Tests
         [Fact]
         public void LayerAreaSumsTheCheckedLayersFromTheMenu()
         {
-            Add(Rect(0, 0, 10, 20), wall);
+            Add(Face(0, 0, 10, 20), wall);
             Add(Triangle(4, 5), wall);
             Add(new PlaneSurface(Plane.WorldXY, new Interval(0, 3), new Interval(0, 2)), wall);
             Add(new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(5, 0, 0) }), wall);
-            Add(Rect(0, 0, 1, 1), slab);
+            Add(Face(0, 0, 1, 1), slab);
             Add(Triangle(0.0008, 0.001), lines);
             Add(Triangle(0.0008, 0.001), slab);
             var c = Host.Solve(new LayerAreaStatisticsComponent());
@@ -110,7 +108,7 @@ namespace RenroVo.Tests
         {
             Add(new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(3, 4, 0) }), lines);
             Add(new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(1, 0, 0), new Point3d(1, 1, 0) }), lines);
-            Add(Rect(0, 0, 10, 10), lines);
+            Add(Face(0, 0, 10, 10), lines);
             Add(new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(0, 0, 1.0000004) }), wall);
             var c = Host.Solve(new LayerCurveStatisticsComponent());
             var menu = Menu(c);
