@@ -52,13 +52,14 @@ namespace RenroVo
             if (i >= 0 && _data != null) PickCandidate(_data.Comparison[i].Length);
         }
 
+        /// <summary>The picked comparison row in range mode; null otherwise.</summary>
+        private CutComparisonInfo Picked => _data != null && _data.RangeMode && _picked >= 0 ? _data.Comparison[_picked] : null;
+
         private List<CutComboInfo> ShownCombos =>
             _data == null ? new List<CutComboInfo>()
-            : _data.RangeMode && _picked >= 0 ? _data.Comparison[_picked].Combos ?? new List<CutComboInfo>()
-            : _data.Combos ?? new List<CutComboInfo>();
+            : (Picked != null ? Picked.Combos : _data.Combos) ?? new List<CutComboInfo>();
 
-        private string ShownSummary =>
-            _data == null ? "" : _data.RangeMode && _picked >= 0 ? _data.Comparison[_picked].SummaryText : _data.SummaryText;
+        private string ShownSummary => _data == null ? "" : Picked != null ? Picked.SummaryText : _data.SummaryText;
 
         private void Relayout()
         {
@@ -121,8 +122,8 @@ namespace RenroVo
             }
 
             var combos = ShownCombos;
-            double stock = _data.RangeMode && _picked >= 0 ? _data.Comparison[_picked].Length : _data.StockLength;
-            Line(_data.RangeMode && _picked >= 0 ? $"切割组合（{stock:0.###} mm）" : "切割组合", _bold, Brushes.Black);
+            double stock = Picked?.Length ?? _data.StockLength;
+            Line(Picked != null ? $"切割组合（{stock:0.###} mm）" : "切割组合", _bold, Brushes.Black);
             float barW = Width0 - 2 * Pad - 200;
             foreach (var combo in combos)
             {
