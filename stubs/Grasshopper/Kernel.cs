@@ -217,7 +217,7 @@ namespace Grasshopper.Kernel
         {
             if (!recompute) return;
             foreach (var p in Params.Output) p.ClearData();
-            messages.Clear();
+            ClearRuntimeMessages();
             BeforeSolveInstance();
             try { SolveInstance(new GH_DataAccess(this)); }
             catch (Exception ex) { AddRuntimeMessage(GH_RuntimeMessageLevel.Error, (ex.InnerException ?? ex).Message); }

@@ -38,12 +38,13 @@ namespace Rhino.Geometry
         {
             double t = Math.Max(tol, 1e-6);
             if (Math.Abs(local.Z) > t) return false;
-            if (Loops.Any(l => OnLoop(l, local, t))) return true;
-            return Inside(Outer, local) && !Holes.Any(h => Inside(h, local));
+            var loops = Loops.Select(l => l.Select(Frame.Local).ToList()).ToList();
+            if (loops.Any(l => OnLoop(l, local, t))) return true;
+            return Inside(loops[0], local) && !loops.Skip(1).Any(h => Inside(h, local));
         }
-        bool OnLoop(List<Point3d> loop, Point3d local, double tol)
+        /// <summary>The loop and the point in plane coordinates.</summary>
+        static bool OnLoop(List<Point3d> l, Point3d local, double tol)
         {
-            var l = loop.Select(Frame.Local).ToList();
             for (int i = 0; i < l.Count; i++)
             {
                 Point3d a = l[i], b = l[(i + 1) % l.Count];
@@ -53,9 +54,9 @@ namespace Rhino.Geometry
             }
             return false;
         }
-        bool Inside(List<Point3d> loop, Point3d local)
+        static bool Inside(List<Point3d> l, Point3d local)
         {
-            var l = loop.Select(Frame.Local).ToList(); bool c = false;
+            bool c = false;
             for (int i = 0, j = l.Count - 1; i < l.Count; j = i++)
                 if ((l[i].Y > local.Y) != (l[j].Y > local.Y) && local.X < (l[j].X - l[i].X) * (local.Y - l[i].Y) / (l[j].Y - l[i].Y) + l[i].X) c = !c;
             return c;
