@@ -559,8 +559,9 @@ namespace RenroVo
             protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
             {
                 base.Render(canvas, graphics, channel);
-                // The button is drawn only on the wires channel, so it is painted once per frame.
-                if (channel != GH_CanvasChannel.Wires) return;
+                // The button is drawn only on the objects channel, so it is painted once per frame
+                // on top of the component body.
+                if (channel != GH_CanvasChannel.Objects) return;
                 ComputeButton.Render(graphics, _btnRect, _hover);
             }
         }

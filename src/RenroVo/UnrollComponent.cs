@@ -157,9 +157,9 @@ namespace RenroVo
             protected override void Render(GH_Canvas canvas, Graphics graphics, GH_CanvasChannel channel)
             {
                 base.Render(canvas, graphics, channel);
-                // The button is drawn once, on the Wires channel only, instead of on every
-                // channel.
-                if (channel != GH_CanvasChannel.Wires) return;
+                // The button is drawn once, on the Objects channel only, on top of the component
+                // body, instead of on every channel.
+                if (channel != GH_CanvasChannel.Objects) return;
                 ComputeButton.Render(graphics, _btnRect, _hover);
             }
         }

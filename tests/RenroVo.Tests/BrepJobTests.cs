@@ -130,6 +130,7 @@ namespace RenroVo.Tests
 
             Host.Solve(c, sides, null);
             Assert.Empty(Host.Out(c, 0));
+            Assert.Equal(System.Drawing.Color.FromArgb(60, 110, 190), Host.ButtonColour(c));
             Host.ClickButton(c);
             Assert.Single(Host.Out(c, 0));
             Assert.Empty(Host.Out(c, 1));

@@ -74,6 +74,7 @@ namespace RenroVo.Tests
             Assert.Empty(Host.Out(c, 0));
             Assert.Equal(new[] { "等待计算：点击组件上的「计 算」按钮开始求解。" }, Host.Messages(c, GH_RuntimeMessageLevel.Remark));
 
+            Assert.Equal(Color.FromArgb(60, 110, 190), Host.ButtonColour(c));
             Host.ClickButton(c);
             var b = c.Attributes.Bounds;
             var canvas = new GH_Canvas();

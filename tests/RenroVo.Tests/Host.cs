@@ -54,6 +54,20 @@ namespace RenroVo.Tests
                 new Grasshopper.GUI.GH_CanvasMouseEvent(MouseButtons.Left, new System.Drawing.PointF(b.X + b.Width / 2, b.Bottom - 8)));
         }
 
+        /// <summary>Paints the laid-out component on every canvas channel in Grasshopper's order; gives the colour near the button's left end.</summary>
+        public static System.Drawing.Color ButtonColour(GH_Component c)
+        {
+            c.Attributes.PerformLayout();
+            var b = c.Attributes.Bounds;
+            using (var bmp = new System.Drawing.Bitmap((int)b.Right + 10, (int)b.Bottom + 10))
+            using (var g = System.Drawing.Graphics.FromImage(bmp))
+            {
+                foreach (Grasshopper.GUI.Canvas.GH_CanvasChannel channel in Enum.GetValues(typeof(Grasshopper.GUI.Canvas.GH_CanvasChannel)))
+                    c.Attributes.RenderToCanvas(new Grasshopper.GUI.Canvas.GH_Canvas(), g, channel);
+                return bmp.GetPixel((int)b.X + 8, (int)b.Bottom - 12);
+            }
+        }
+
         public static List<object> Out(GH_Component c, int i) => c.Params.Output[i].VolatileData.AllData().ToList();
         public static List<string> Messages(GH_Component c, GH_RuntimeMessageLevel level) => c.RuntimeMessages(level).Select(m => m.Text).ToList();
 
