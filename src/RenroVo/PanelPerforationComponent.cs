@@ -365,6 +365,11 @@ namespace RenroVo
                     BoundingBox bbox = copy.GetBoundingBox(true);
                     Point3d curveCenter = bbox.Center;
 
+                    // A planar profile is first turned so its normal is the hole normal, so one
+                    // drawn in another plane lies on the panel and is cut along the hole axis.
+                    if (copy.TryGetPlane(out Plane curvePlane, 0.001))
+                        copy.Transform(Transform.Rotation(curvePlane.Normal, localPlane.Normal, curveCenter));
+
                     Transform translate = Transform.Translation(localPlane.Origin - curveCenter);
                     copy.Transform(translate);
 

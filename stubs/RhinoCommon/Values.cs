@@ -153,6 +153,15 @@ namespace Rhino.Geometry
             r[2, 0] = z * x * k - y * s; r[2, 1] = z * y * k + x * s; r[2, 2] = c + z * z * k;
             return Translation(center.AsVector) * r * Translation(-center.AsVector);
         }
+        /// <summary>The smallest turn about the centre that takes one direction onto the other; opposite directions turn half a circle about a perpendicular axis.</summary>
+        public static Transform Rotation(Vector3d startDirection, Vector3d endDirection, Point3d rotationCenter)
+        {
+            startDirection.Unitize(); endDirection.Unitize();
+            var axis = Vector3d.CrossProduct(startDirection, endDirection);
+            double angle = Math.Atan2(axis.Length, startDirection * endDirection);
+            if (axis.Length < 1e-12) axis = new Plane(rotationCenter, startDirection).XAxis;
+            return Rotation(angle, axis, rotationCenter);
+        }
         /// <summary>Maps plane a onto plane b.</summary>
         public static Transform PlaneToPlane(Plane a, Plane b)
         {

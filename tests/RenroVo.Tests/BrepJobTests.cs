@@ -61,6 +61,11 @@ namespace RenroVo.Tests
             Assert.Equal(new object[] { "#1 成功", "#2 成功", "#3 失败: 无法找到对应点", "#4 失败: 切割操作失败" }, Host.Out(c, 4));
             Assert.Equal(new[] { "2 个孔位打孔失败" }, Host.Messages(c, GH_RuntimeMessageLevel.Warning));
             Assert.Equal(10000, panel.GetArea(), 9);
+
+            var upright = Brep.CreatePlanarBreps(new[] { new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(100, 0, 0), new Point3d(100, 0, 100), new Point3d(0, 0, 100), new Point3d(0, 0, 0) }) }, 0.001)[0];
+            Host.Solve(c, upright, 2, new List<Point3d> { new Point3d(50, 0, 50) }, 10.0, 0.0, 0.0, 0.0, 0.01, true, Rect(0, 0, 8, 8));
+            Assert.Equal(new object[] { "#1 成功" }, Host.Out(c, 4));
+            Assert.Equal(10000 - 64, Area(Host.Out(c, 0).Single()), 6);
         }
 
         [Fact]
