@@ -16,7 +16,9 @@ namespace RenroVo.Tests
             var c = Host.Solve(new PointGridComponent(), new Point3d(0, 0, 0), 2, 3, 10.0, 5.0, 1);
             var pts = Host.Out(c, 0).Cast<Point3d>().ToList();
             Assert.Equal(new[] { new Point3d(0, 0, 0), new Point3d(-5, 0, 0), new Point3d(-10, 0, 0),
-                new Point3d(0, 10, 0), new Point3d(-5, 10, 0), new Point3d(-10, 10, 0) }, pts);
+                new Point3d(0, -10, 0), new Point3d(-5, -10, 0), new Point3d(-10, -10, 0) }, pts);
+            Host.Solve(c, new Point3d(0, 0, 0), 2, 1, 10.0, 5.0, 2);
+            Assert.Equal(new object[] { new Point3d(0, 0, 0), new Point3d(0, 10, 0) }, Host.Out(c, 0));
         }
 
         [Fact]

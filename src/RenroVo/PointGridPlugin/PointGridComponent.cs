@@ -68,10 +68,11 @@ namespace RenroVo.PointGridPlugin
 
             List<Point3d> points = new List<Point3d>();
 
-            // Orders 1 and 3 mirror columns to -X, orders 2 and 3 mirror rows to -Y; the range
-            // check above guarantees no other values reach here.
+            // Orders 1 and 3 mirror columns to -X; orders 0 and 1 run rows top to bottom (-Y),
+            // orders 2 and 3 bottom to top (+Y); the range check above guarantees no other values
+            // reach here.
             int dirX = order == 1 || order == 3 ? -1 : 1;
-            int dirY = order == 2 || order == 3 ? -1 : 1;
+            int dirY = order == 0 || order == 1 ? -1 : 1;
 
             // Rows form the outer loop, so output is row by row: index = row * columns + col,
             // total rows * columns points.
