@@ -217,6 +217,10 @@ namespace RenroVo
             }
             if (input.Polylines.Count == 0)
             { AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "没有有效的零件轮廓（需为世界 XY 平面上的闭合曲线）。"); _shownId = _clickId; return; }
+            // The core reads quantities by polyline index, so they follow the valid curves only,
+            // and the requested total counts only those.
+            input.Quantities = validToOrig.Select(i => quantities[i]).ToList();
+            totalQ = input.Quantities.Sum(q => Math.Max(0, q));
 
             // Curves are duplicated so the background run and later output do not depend on
             // upstream geometry that may change after this solve.

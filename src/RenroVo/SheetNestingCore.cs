@@ -675,9 +675,10 @@ namespace RenroVo
                         // fail Feasible.
                         long px = cx - kXs[k & 1];
                         long py = cy - kYs[k >> 1];
-                        // Anchors beyond the usable width or height are dropped early; anchors
-                        // below the margin or past the far edge are still rejected by FindBest.
-                        if (px > availW || py > availH) continue;
+                        // Anchors beyond the usable area's far side (margin + usable width or
+                        // height) are dropped early; anchors below the margin or whose part
+                        // crosses the far edge are still rejected by FindBest.
+                        if (px > margin + availW || py > margin + availH) continue;
                         var key = new KeyValuePair<long, long>(px, py);
                         if (seen.Add(key)) yield return key;
                     }

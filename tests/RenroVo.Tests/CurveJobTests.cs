@@ -172,6 +172,8 @@ namespace RenroVo.Tests
             c = Nest(new SheetNesting(), (object)new Curve[] { open, upright });
             Assert.Equal(new[] { "图形 0 不是闭合曲线，已跳过。", "图形 1 不在世界 XY 平面上（忽略 Z 轴竖置/倾斜图形），已跳过。", "没有有效的零件轮廓（需为世界 XY 平面上的闭合曲线）。" },
                 Host.Messages(c, GH_RuntimeMessageLevel.Warning));
+            c = Nest(new SheetNesting(), new Curve[] { open, Rect(0, 0, 100, 50), Rect(0, 0, 10, 10) }, new[] { 5, 1, 3 });
+            Assert.Equal(new object[] { 1, 2, 2, 2 }, Host.Out(c, 5).OrderBy(i => i));
 
             c = Nest(new SheetNesting(), new Curve[] { Rect(0, 0, 100, 50), Rect(20, 10, 10, 10), Rect(0, 0, 3000, 10) }, new[] { 1 }, 1220.0, 2440.0, 2.0, 0.0, 1, true, 0);
             Assert.Equal(new[] { "图形 1 位于图形 0 内部，判定为孔洞，不参与排样。", "图形 2 在所有允许朝向下都超出板料可用范围，已跳过。", "1 个图形超出板料可用范围未排入（详见警告）。" },
