@@ -79,7 +79,7 @@ namespace RenroVo
             }
 
             // 获取所有图层（过滤掉空名称），以输出所有图层名称（供参考）
-            List<string> allLayers = doc.Layers.Select(l => l.Name).Where(n => !string.IsNullOrEmpty(n)).ToList();
+            List<string> allLayers = doc.Layers.Where(l => !l.IsDeleted).Select(l => l.Name).Where(n => !string.IsNullOrEmpty(n)).ToList();
 
             // 根据菜单中保存的选中状态生成选中的图层列表
             var selectedLayers = _layerChecks
@@ -99,7 +99,7 @@ namespace RenroVo
             {
                 // Output lists stay index-aligned: one entry per selected layer, in document layer
                 // order.
-                if (string.IsNullOrEmpty(layer.Name) || !selectedLayers.Contains(layer.Name))
+                if (layer.IsDeleted || string.IsNullOrEmpty(layer.Name) || !selectedLayers.Contains(layer.Name))
                     continue;
 
                 // 查找当前图层上的所有对象
@@ -177,7 +177,7 @@ namespace RenroVo
         /// </summary>
         private void RefreshLayers(RhinoDoc doc)
         {
-            List<string> allLayers = doc.Layers.Select(l => l.Name).Where(n => !string.IsNullOrEmpty(n)).ToList();
+            List<string> allLayers = doc.Layers.Where(l => !l.IsDeleted).Select(l => l.Name).Where(n => !string.IsNullOrEmpty(n)).ToList();
 
             // 保留原有菜单选中状态
             var oldChecks = new Dictionary<string, bool>(_layerChecks);
@@ -247,7 +247,7 @@ namespace RenroVo
 
                 foreach (var layer in doc.Layers)
                 {
-                    if (string.IsNullOrEmpty(layer.Name))
+                    if (layer.IsDeleted || string.IsNullOrEmpty(layer.Name))
                         continue;
 
                     string layerName = layer.Name;

@@ -187,6 +187,7 @@ namespace RenroVo
             }
             
             List<string> allLayerNames = doc.Layers
+                .Where(l => !l.IsDeleted)
                 .Select(l => l.Name)
                 .Where(n => !string.IsNullOrEmpty(n))
                 .ToList();
@@ -207,7 +208,7 @@ namespace RenroVo
             // N's per-curve lengths sit in branch {N}.
             foreach (Layer layer in doc.Layers)
             {
-                if (string.IsNullOrEmpty(layer.Name))
+                if (layer.IsDeleted || string.IsNullOrEmpty(layer.Name))
                     continue;
 
                 if (!selectedLayers.Contains(layer.Name))
@@ -257,7 +258,7 @@ namespace RenroVo
         
         private void RefreshLayers(RhinoDoc doc)
         {
-            List<string> layerNames = doc.Layers.Select(l => l.Name).Where(n => !string.IsNullOrEmpty(n)).ToList();
+            List<string> layerNames = doc.Layers.Where(l => !l.IsDeleted).Select(l => l.Name).Where(n => !string.IsNullOrEmpty(n)).ToList();
             Dictionary<string, bool> oldChecks = new Dictionary<string, bool>(_layerChecks);
             _layerChecks.Clear();
 
@@ -311,7 +312,7 @@ namespace RenroVo
                 
                 foreach (Layer layer in doc.Layers)
                 {
-                    if (string.IsNullOrEmpty(layer.Name))
+                    if (layer.IsDeleted || string.IsNullOrEmpty(layer.Name))
                         continue;
 
                     string layerName = layer.Name;

@@ -68,6 +68,8 @@ namespace Rhino.DocObjects
         public string Name { get; set; }
         public Color Color { get; set; } = Color.Black;
         public int Index { get; internal set; }
+        /// <summary>A deleted layer stays in the table, as in Rhino.</summary>
+        public bool IsDeleted { get; internal set; }
     }
 
     public class Material
@@ -93,6 +95,12 @@ namespace Rhino.DocObjects.Tables
         {
             layers.Add(new Layer { Name = layerName, Color = layerColor, Index = layers.Count });
             return layers.Count - 1;
+        }
+        public bool Delete(int layerIndex, bool quiet)
+        {
+            if (layerIndex < 0 || layerIndex >= layers.Count || layers[layerIndex].IsDeleted) return false;
+            layers[layerIndex].IsDeleted = true;
+            return true;
         }
         public IEnumerator<Layer> GetEnumerator() => layers.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

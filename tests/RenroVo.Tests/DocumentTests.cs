@@ -101,6 +101,11 @@ namespace RenroVo.Tests
             Assert.Contains("新", menu.Items.OfType<ToolStripMenuItem>().Select(i => i.Text));
             Click(menu, "全选");
             Assert.Equal(4, menu.Items.OfType<ToolStripMenuItem>().Count(i => i.Checked));
+
+            doc.Layers.Delete(slab, true);
+            Click(Menu(c), "计算");
+            Assert.Equal(new object[] { "墙", "线", "新" }, Host.Out(c, 0));
+            Assert.Equal(new object[] { "墙", "线", "新" }, Host.Out(c, 5));
         }
 
         [Fact]
@@ -126,6 +131,12 @@ namespace RenroVo.Tests
             Assert.Equal(new[] { 5.0, 2.0 }, tree.Branch(new GH_Path(2)).Cast<double>());
             Assert.Equal(new object[] { 1, 0, 2 }, Host.Out(c, 4));
             Assert.Equal(8.0, Host.Out(c, 5).Single());
+
+            doc.Layers.Delete(slab, true);
+            Host.ClickButton(c);
+            Assert.Equal(new object[] { "墙", "线" }, Host.Out(c, 0));
+            Assert.Equal(new object[] { "墙", "线" }, Host.Out(c, 6));
+            Assert.DoesNotContain("板", Menu(c).Items.OfType<ToolStripMenuItem>().Select(i => i.Text));
         }
     }
 }
