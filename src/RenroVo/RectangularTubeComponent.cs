@@ -87,15 +87,15 @@ namespace RenroVo
                 return;
             }
 
-            // 将扫掠截面对齐到 startPlane
+            // 将扫掠截面的原点放到曲线起点（startPlane 只决定从哪一端开始）
             perpPlane.Origin = tempCurve.PointAtStart;
-            // Only the origin is replaced. The plane's axes still set the rectangle's width (X)
-            // and height (Y) directions.
             startPlane.Origin = tempCurve.PointAtStart;
 
             // 创建矩形截面
+            // The section lies in the perpendicular frame, whose X and Y set the width and height
+            // directions, so it stands square to the curve.
             Rectangle3d rect = new Rectangle3d(
-                startPlane,
+                perpPlane,
                 new Interval(-width / 2.0, width / 2.0),
                 new Interval(-height / 2.0, height / 2.0)
             );
@@ -113,15 +113,12 @@ namespace RenroVo
             // 如果需要封盖
             if (capped)
             {
-                // One planar cap is made from the start section only and appended, so the result
-                // is not joined and has no cap at the far end.
-                Brep[] capPieces = Brep.CreatePlanarBreps(new List<Curve> { sweepShape }, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
-                if (capPieces != null && capPieces.Length > 0)
+                // Both open ends are planar, so capping the planar holes closes them and joins the
+                // caps to the walls, which makes the tube a closed solid.
+                Brep closedTube = tubes[0].CapPlanarHoles(RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
+                if (closedTube != null)
                 {
-                    foreach (var cap in capPieces)
-                    {
-                        tubes[0].Append(cap);
-                    }
+                    tubes[0] = closedTube;
                 }
             }
 

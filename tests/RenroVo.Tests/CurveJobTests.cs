@@ -109,12 +109,15 @@ namespace RenroVo.Tests
         {
             var c = Host.Solve(new RectangularTubeComponent(), Line(new Point3d(0, 0, 10), new Point3d(0, 0, 0)), 2.0, 4.0, Plane.WorldXY, true);
             var tube = (Brep)Host.Out(c, 0).Single();
-            Assert.Equal(12 * 10 + 8, tube.GetArea(), 9);
+            Assert.True(tube.IsSolid);
+            Assert.Equal(12 * 10 + 16, tube.GetArea(), 9);
             Assert.Equal(0.0, tube.GetBoundingBox(true).Min.Z, 9);
             Assert.Equal(1.0, tube.GetBoundingBox(true).Max.X, 9);
             Assert.Equal(2.0, tube.GetBoundingBox(true).Max.Y, 9);
             Host.Solve(c, Line(new Point3d(0, 0, 0), new Point3d(0, 0, 10)), 2.0, 4.0, Plane.WorldXY, false);
             Assert.Equal(120.0, ((Brep)Host.Out(c, 0).Single()).GetArea(), 9);
+            Host.Solve(c, Line(new Point3d(0, 0, 0), new Point3d(10, 0, 0)), 2.0, 4.0, Plane.WorldXY, true);
+            Assert.Equal(80.0, VolumeMassProperties.Compute((Brep)Host.Out(c, 0).Single()).Volume, 9);
             Host.Solve(c, Line(new Point3d(0, 0, 0), new Point3d(0, 0, 10)), 0.0, 4.0);
             Assert.Equal(new[] { "宽度必须大于零。" }, Host.Messages(c, GH_RuntimeMessageLevel.Error));
         }
