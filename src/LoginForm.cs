@@ -150,6 +150,7 @@ public class LoginForm : Form
                 path.AddArc(0, button.Height - cornerRadius, cornerRadius, cornerRadius, 90, 90);
                 path.CloseAllFigures();
                 button.Region = new Region(path);
+                path.Dispose();
             }
             else if (control is TextBox textBox)
             {
@@ -240,6 +241,11 @@ public class LoginForm : Form
             if (rememberMeCheckBox.Checked)
             {
                 SaveCredentials(usernameTextBox.Text, passwordTextBox.Text);
+            }
+            else
+            {
+                // Unticked: credentials saved before are forgotten, so they are not filled in again.
+                SELTETEC.Services.SecureSettings.SetEncrypted(CREDENTIALS_KEY, string.Empty);
             }
 
             DialogResult = DialogResult.OK;
