@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using Grasshopper.Kernel;
 using Rhino;
@@ -89,7 +88,6 @@ namespace RenroVo
 
             // 将扫掠截面的原点放到曲线起点（startPlane 只决定从哪一端开始）
             perpPlane.Origin = tempCurve.PointAtStart;
-            startPlane.Origin = tempCurve.PointAtStart;
 
             // 创建矩形截面
             // The section lies in the perpendicular frame, whose X and Y set the width and height
