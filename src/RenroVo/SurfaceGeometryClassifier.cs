@@ -295,11 +295,9 @@ namespace RenroVo
             var (U, S, VT) = SvdDecompose(cov);
 
             // SVD returns Vᵀ, so transposing it gives V.
-            double[,] Vt = Transpose3x3(VT);
+            double[,] V = Transpose3x3(VT);
             double[,] Ut = Transpose3x3(U);
-            double[,] R = Multiply3x3(Vt, Ut);
-
-            return R;
+            return Multiply3x3(V, Ut);
         }
 
         private double ComputeRmsError(List<Point3d> pts1, List<Point3d> pts2, double[,] R)
