@@ -121,9 +121,9 @@ namespace RenroVo
                     endTangent.Unitize();
 
                     // 使用Z轴作为截面参考方向
-                    var xAxis = Vector3d.ZAxis; // 截面默认朝向Z方向
-                    var angle1 = Vector3d.VectorAngle(xAxis, startTangent);
-                    var crossProduct1 = Vector3d.CrossProduct(xAxis, startTangent);
+                    var profileAxis = Vector3d.ZAxis; // 截面默认朝向Z方向
+                    var angle1 = Vector3d.VectorAngle(profileAxis, startTangent);
+                    var crossProduct1 = Vector3d.CrossProduct(profileAxis, startTangent);
 
                     // When the tangent is parallel to Z the cross product is zero and no rotation
                     // is applied. An exactly opposite tangent is also left unrotated, with the
@@ -135,8 +135,8 @@ namespace RenroVo
                         startCurve.Transform(rot1);
                     }
 
-                    var angle2 = Vector3d.VectorAngle(xAxis, endTangent);
-                    var crossProduct2 = Vector3d.CrossProduct(xAxis, endTangent);
+                    var angle2 = Vector3d.VectorAngle(profileAxis, endTangent);
+                    var crossProduct2 = Vector3d.CrossProduct(profileAxis, endTangent);
                     if (crossProduct2.Length > RhinoMath.ZeroTolerance)
                     {
                         crossProduct2.Unitize();
