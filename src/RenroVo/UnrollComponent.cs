@@ -89,21 +89,21 @@ namespace RenroVo
             Curve crv = null;
             if (!DA.GetData(0, ref surface))
                 return;
-            bool matched = DA.GetData(1, ref crv);
+            bool hasCurve = DA.GetData(1, ref crv);
 
             Unroller unroller = new Unroller(surface);
-            if (matched)
+            if (hasCurve)
                 unroller.AddFollowingGeometry(crv);
             // 返回展开后的曲面；out 依次为展开后的跟随曲线、点和文本标注
-            Brep[] unrolledSrf = unroller.PerformUnroll(out Curve[] uncv, out Point3d[] points, out TextDot[] labels);
+            Brep[] unrolledSrf = unroller.PerformUnroll(out Curve[] unrolledCurves, out Point3d[] points, out TextDot[] labels);
 
             // If the unroll returns null, both outputs are left empty.
             if (unrolledSrf != null)
             {
                 DA.SetDataList(0, unrolledSrf);
-                // 若没有展开出跟随曲线，uncv 将为 null，此时不输出曲线
-                if (uncv != null)
-                    DA.SetDataList(1, uncv);
+                // 若没有展开出跟随曲线，unrolledCurves 将为 null，此时不输出曲线
+                if (unrolledCurves != null)
+                    DA.SetDataList(1, unrolledCurves);
             }
         }
 
