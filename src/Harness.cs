@@ -47,8 +47,7 @@ internal static class Harness
             Shot(p, "empty.png");
 
             // ② 范围模式（列表 + 组合）
-            var dataR = RangeData();
-            p.UpdateResult(dataR);
+            p.UpdateResult(RangeData());
             Application.DoEvents();
             Shot(p, "range.png");
 

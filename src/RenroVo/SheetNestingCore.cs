@@ -296,7 +296,7 @@ namespace RenroVo
                             break;
                         }
                     }
-                    report("优化", basePct + (100.0 - basePct) * sw.Elapsed.TotalSeconds / (double)budget,
+                    report("优化", basePct + (100.0 - basePct) * sw.Elapsed.TotalSeconds / budget,
                         4 + r.Restarts, false);
                 }
             }
