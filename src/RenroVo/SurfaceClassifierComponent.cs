@@ -1,4 +1,3 @@
-// 文件：SurfaceClassifierComponent.cs  封装到RenroVo命名空间中
 using System;
 using System.Collections.Generic;
 using System.Linq;

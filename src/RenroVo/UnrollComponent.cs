@@ -1,4 +1,3 @@
-// 文件：UnrollComponent.cs  封装到 RenroVo 命名空间中
 using System;
 using Grasshopper.Kernel;
 using Rhino.Geometry;
